@@ -8,6 +8,7 @@ using Galviren.Devices.PayOnepos.Models;
 using Galviren.Devices.PayOnepos.Properties;
 using Galviren.UI;
 using Tools.ComponentModel.Design;
+using Operation = Galviren.UI.Operation;
 
 // ReSharper disable once CheckNamespace
 namespace Galviren.Devices.PayOnepos

@@ -604,7 +604,7 @@ namespace Galviren.Devices.PayOnepos
             {
                 Operation = Operation.CP,
                 TransactionID = actualTransactionID,
-                Control = ((config.PrintCustomer == PtcPrintCustomer.Device ? Models.Control.PrintMerchant : 0) | (config.AskForTip ? Models.Control.AskForTip : 0)),
+                Control = ((config.PrintCustomer == PtcPrintCustomer.Device ? Models.Control.PrintPaper : 0) | (config.AskForTip ? Models.Control.AskTip : 0)),
                 Language = config.UILanguage,
                 Amount = payData.suma,
                 CurrencyCode = Enum.Parse<CurrencyCode>(string.IsNullOrEmpty(payData.mena) ? config.CurrencyCode : payData.mena, true)
@@ -976,7 +976,7 @@ namespace Galviren.Devices.PayOnepos
                 {
                     Operation = Operation.CL,
                     TransactionID = GetTransactionId(),
-                    Control = (print ? Models.Control.PrintMerchant : 0),
+                    Control = (print ? Models.Control.PrintPaper : 0),
                     Language = config.UILanguage,
                 };
 
@@ -1106,13 +1106,13 @@ namespace Galviren.Devices.PayOnepos
                 return;
             try
             {
-                GlobalGalviren.LicensesManager.ValidLicenses(DeviceType.PayOnepos, config.TerminalID);
+                GlobalGalviren.LicensesManager.ValidLicenses(DeviceType.PAY_ONEPOS, config.TerminalID);
 
                 isValidLicense = true;
             }
             catch (MessageException error) when (error.EventType is TraceEventType.Warning)
             {
-                var deviceInfo = GlobalGalviren.GetAtt<DescriptionAttribute>(DeviceType.PayOnepos, new DescriptionAttribute(string.Empty)).Description;
+                var deviceInfo = GlobalGalviren.GetAtt<DescriptionAttribute>(DeviceType.PAY_ONEPOS, new DescriptionAttribute(string.Empty)).Description;
                 GlobalGalviren.ServerManager.LogAction(deviceInfo + ": " + error.Message);
                 if (infoOdpoved == null)
                     infoOdpoved = new Answer() { Message = deviceInfo + ": " + error.Message, EventType = error.EventType, ErrorLevel = 60 };

@@ -81,5 +81,17 @@ namespace Galviren.Devices.PayOnepos.Models
         /// </summary>
         [JsonProperty("TG")]
         TG,
+
+        /// <summary>
+        /// Subtotals of the day ( X report )
+        /// </summary>
+        [JsonProperty("TS")]
+        TS,
+
+        /// <summary>
+        /// Day closure ( Z report )
+        /// </summary>
+        [JsonProperty("ZP")]
+        ZP,
     }
 }

@@ -50,9 +50,9 @@ namespace Galviren.Devices.PayOnepos.Properties {
         /// <summary>
         ///   Looks up a localized string similar to Tisk pokladniho dokladu v zarizeni.
         /// </summary>
-        internal static string PayCategoryPrint {
+        internal static string PayTermCategoryPrint {
             get {
-                return ResourceManager.GetString("PayCategoryPrint", resourceCulture);
+                return ResourceManager.GetString("PayTermCategoryPrint", resourceCulture);
             }
         }
         
