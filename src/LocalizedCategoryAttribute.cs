@@ -41,22 +41,19 @@ namespace Galviren.Devices.PayOnepos
         }
 
         /// <summary>
-        /// Declared with "new" semantics rather than as an override, so the value seen depends on
-        /// whether the caller reads it through this type or through CategoryAttribute.
+        /// Feeds CategoryAttribute.Category, which asks for the translated text once, when first
+        /// read.
         /// </summary>
-        public string Category
+        protected override string GetLocalizedString(string value)
         {
-            get
+            if (_resourceType == null)
             {
-                if (_resourceType == null)
-                {
-                    // A missing key returns the bare resource name without the prefix. A found key
-                    // returns prefix plus text.
-                    return LocalResourceManager.GetStringOrEmpty(_resourceName, _prefix);
-                }
-
-                return LocalResourceManager.GetStringOrEmpty(_resourceName, _prefix, _resourceType);
+                // A missing key returns the bare resource name without the prefix. A found key
+                // returns prefix plus text.
+                return LocalResourceManager.GetStringOrEmpty(_resourceName, _prefix);
             }
+
+            return LocalResourceManager.GetStringOrEmpty(_resourceName, _prefix, _resourceType);
         }
     }
 }
