@@ -126,6 +126,7 @@ namespace Stubs
 
         private void Answer(JObject entry, JObject answer, string kind)
         {
+            var now = DateTime.Now;
             answer.Merge(entry);
             answer.Remove("Credit");
             var maskedPan = CardNumber.Substring(0, 6) + new string('*', CardNumber.Length - 10) + CardNumber.Substring(CardNumber.Length - 4);
@@ -133,14 +134,14 @@ namespace Stubs
             answer["CardBrand"] = CardBrand;
             answer["PINindicator"] = "Y";
             answer["TerminalID"] = terminalId;
-            answer["TransactionTime"] = DateTime.Now.ToString("yyyyMMddHHmmss");
+            answer["TransactionTime"] = now.ToString("yyyyMMddHHmmss");
             var receipt = string.Join("\n",
                 $"TID {terminalId} MID {merchantId}",
                 kind,
                 string.Format(CultureInfo.InvariantCulture, "AMOUNT {0:0.00} ({1})", (decimal)entry["AmountAuthorized"], entry["CurrencyCode"]),
                 $"{CardBrand} {maskedPan}",
                 $"AUTH {entry["AuthCode"]} SEQ {entry["SequenceNumber"]}",
-                DateTime.Now.ToString("dd.MM.yyyy HH:mm:ss"));
+                now.ToString("dd.MM.yyyy HH:mm:ss"));
             answer["CustomerReceipt"] = receipt + "\nCUSTOMER COPY";
             answer["MerchantReceipt"] = receipt + "\nMERCHANT COPY";
         }
