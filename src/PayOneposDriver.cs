@@ -425,7 +425,7 @@ namespace Galviren.Devices.PayOnepos
 
             // On partial authorization, suma is replaced by the amount actually authorized. For
             // example, 20.00 requested and 15.00 authorized gives suma 15.00 and a warning. A
-            // missing AmountAuthorized sets suma to 0 without a warning.
+            // missing AmountAuthorized keeps the requested suma.
             if (result.AmountAuthorized != null && result.AmountAuthorized < payData.suma)
             {
                 var infoChange = string.Format(Resources.PayTransactionDifferentAmount, result.AmountAuthorized ?? 0, payData.suma);
@@ -434,7 +434,7 @@ namespace Galviren.Devices.PayOnepos
                 payData.ErrorType = TraceEventType.Warning;
                 payData.ErrorMessage = infoChange;
             }
-            payData.suma = result.AmountAuthorized ?? 0;
+            payData.suma = result.AmountAuthorized ?? payData.suma;
 
             // The terminal sends a numeric currency code, which is stored as the enum name.
             payData.mena = ((CurrencyCode)result.CurrencyCode).ToString();

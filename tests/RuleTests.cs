@@ -119,6 +119,9 @@ namespace PayOnepos.Tests
             Assert.Contains("15", pay.ErrorMessage);
             Assert.Contains("20", pay.ErrorMessage);
             Assert.Equal((2m, true), (pay.tip, pay.tip_zariadenie));
+
+            var withoutAmount = Harness.Start(new FakeTerminal(request => FakeTerminal.Approved(request))).PayExecute(new PayData { taskid = Harness.NewTaskId(), suma = 20 });
+            Assert.Equal((PayResult.Approved, 20m), (withoutAmount.odpoved, withoutAmount.suma));
         }
 
         [Fact]
