@@ -1010,6 +1010,8 @@ namespace Galviren.Devices.PayOnepos
         private void AddReceiptToPrint(string receipt, bool isMerchant)
         {
             Bill bill = receipt.GetPrintBillPaper();
+            if (bill == null)
+                return;
             if (isMerchant)
                 printBillMerchant.Add(bill);
             else

@@ -63,10 +63,12 @@ namespace Tools
         }
 
         /// <summary>
-        /// A bill of the receipt's lines.
+        /// A bill of the receipt's lines, or null where the receipt holds no text.
         /// </summary>
         public static Bill GetPrintBillPaper(this string receipt)
         {
+            if (string.IsNullOrWhiteSpace(receipt))
+                return null;
             var bill = new Bill();
             bill.Lines.AddRange(receipt.Replace("\r\n", "\n").Split('\n'));
             return bill;

@@ -196,8 +196,10 @@ namespace PayOnepos.Tests
             var printer = Harness.NewPrinter(out var code);
             var config = Harness.NewConfig();
             config.PrintMerchantCodes = code;
-            var driver = Harness.Start(Harness.NewTerminal(), config);
+            var driver = Harness.Start(new FakeTerminal(request => FakeTerminal.Approved(request, new { MerchantReceipt = " " })), config);
 
+            Assert.True(driver.PayLinkTest());
+            driver.SetCommServiceDriver(Harness.NewTerminal());
             Assert.True(driver.PayLinkTest());
             Assert.Contains("LINE CHECK OK", printer.Bills.Single().Lines);
         }
