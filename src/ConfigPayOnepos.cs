@@ -19,7 +19,7 @@ namespace Galviren.Devices.PayOnepos
     /// </summary>
     public class ConfigPayOnepos : BindableBase, IConfigDevice, ICloneable, IDynamicAttributeManager
     {
-        private string regexID = "^[0-9A-Za-z]{0,16}";
+        private string regexID = "^[0-9A-Za-z]{0,16}$";
         private string terminalID = string.Empty;
         private string merchantID = string.Empty;
         private string serialNo = string.Empty;
@@ -204,7 +204,7 @@ namespace Galviren.Devices.PayOnepos
         [LocalizedDescriptionAttribute("PayConfigPrintMerchantCodeDesc", typeof(PayOneposResources))]
         [LocalizedCategoryAttribute(CategoryPrintNumber, "PayTermCategoryPrint", typeof(PayOneposResources))]
         [System.ComponentModel.Browsable(true)]
-        [System.ComponentModel.DefaultValue(PtcPrintCustomer.Send)]
+        [System.ComponentModel.DefaultValue("")]
         public string PrintMerchantCodes
         {
             get => printMerchantCodes;
