@@ -370,7 +370,7 @@ namespace Galviren.Devices.PayOnepos
             {
                 Operation = Operation.CR,
                 TransactionID = actualTransactionID,
-                Control = (Models.Control)((config.PrintCustomer == PtcPrintCustomer.None ? 0 : 2)),
+                Control = config.PrintCustomer == PtcPrintCustomer.None ? 0 : Models.Control.PrintPaper,
                 Language = config.UILanguage,
                 Amount = payData.suma,
                 CurrencyCode = Enum.Parse<CurrencyCode>(string.IsNullOrEmpty(payData.mena) ? config.CurrencyCode : payData.mena, true),
@@ -536,7 +536,7 @@ namespace Galviren.Devices.PayOnepos
                 {
                     Operation = Operation.CU,
                     TransactionID = actualTransactionID,
-                    Control = (Models.Control)(config.PrintCustomer == PtcPrintCustomer.Device ? 2 : 0),
+                    Control = config.PrintCustomer == PtcPrintCustomer.Device ? Models.Control.PrintPaper : 0,
                     Language = config.UILanguage,
                     HostTransID = existPayment.uid,
                     SequenceNumber = existPayment.sekvencny_kod,
@@ -559,7 +559,7 @@ namespace Galviren.Devices.PayOnepos
                 {
                     Operation = Operation.CC,
                     TransactionID = actualTransactionID,
-                    Control = (Models.Control)((config.PrintCustomer == PtcPrintCustomer.None ? 0 : 2)),
+                    Control = config.PrintCustomer == PtcPrintCustomer.None ? 0 : Models.Control.PrintPaper,
                     Language = config.UILanguage,
                     HostTransID = payData.uid
                 };
@@ -686,7 +686,7 @@ namespace Galviren.Devices.PayOnepos
                 {
                     Operation = onlySubTotal ? Operation.TS : Operation.ZP,
                     TransactionID = actualTransactionID,
-                    Control = (Models.Control)((config.PrintCustomer == PtcPrintCustomer.None ? 0 : 2)),
+                    Control = config.PrintCustomer == PtcPrintCustomer.None ? 0 : Models.Control.PrintPaper,
                     Language = config.UILanguage
                 };
                 // checkResponseError is true, so a non-approved report throws a MessageException,
