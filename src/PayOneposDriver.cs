@@ -376,8 +376,7 @@ namespace Galviren.Devices.PayOnepos
                 CurrencyCode = Enum.Parse<CurrencyCode>(string.IsNullOrEmpty(payData.mena) ? config.CurrencyCode : payData.mena, true),
             };
 
-            var result = LowExecuteTransaction(request);
-            return result;
+            return LowExecuteTransaction(request);
         }
 
         /// <summary>
@@ -617,8 +616,7 @@ namespace Galviren.Devices.PayOnepos
 
             }
 
-            var result = LowExecuteTransaction(request);
-            return result;
+            return LowExecuteTransaction(request);
         }
 
         /// <summary>
@@ -782,7 +780,7 @@ namespace Galviren.Devices.PayOnepos
 
                         try
                         {
-                            GlobalGalviren.ServerManager.LogAction(string.Format(Resources.PayDownloadSetup));
+                            GlobalGalviren.ServerManager.LogAction(Resources.PayDownloadSetup);
 
                             request = new()
                             {
