@@ -103,7 +103,7 @@ namespace Galviren.Devices.PayOnepos
             {
                 // Keeps at most the first three characters, for example "EURO" becomes "EUR". A
                 // null value throws here, so callers must pass a string.
-                currencyCode = value.Length <= 3 ? currencyCode = value : value.Substring(0, 3);
+                currencyCode = value.Length <= 3 ? value : value.Substring(0, 3);
                 // A value that fails the pattern is cleared to an empty string rather than
                 // rejected.
                 if (!Regex.Match(currencyCode, regexID, RegexOptions.IgnoreCase).Success)
