@@ -516,13 +516,13 @@ namespace Galviren.Devices.PayOnepos
 
             // ak pozname udaje o rusenej tranzakcii, zrusime ju cez Void (zrusenie realizovane pred nahratim dna).
             // inak robime normalne zrusenie
-            if (CanByCanceled(payData))
+            if (CanBeCanceled(payData))
                 existPayment = payData; // temp moze stacit to co mame
             else
             {
                 // skusim este najst v docasnom bufferi
                 existPayment = approvedTransactions.FindById(payData.uid);
-                if (!CanByCanceled(existPayment))
+                if (!CanBeCanceled(existPayment))
                     existPayment = null;
             }
 
@@ -569,7 +569,7 @@ namespace Galviren.Devices.PayOnepos
             return result;
         }
 
-        private bool CanByCanceled(PayData payData)
+        private bool CanBeCanceled(PayData payData)
         {
             if (payData == null)
                 return false;
@@ -700,10 +700,10 @@ namespace Galviren.Devices.PayOnepos
             {
                 throw;
             }
-            catch (Exception erroor)
+            catch (Exception error)
             {
                 if (GlobalGalviren.IsDebugMode)
-                    GlobalGalviren.ServerManager.LogAction(string.Format(Resources.PayDayReportErrorDesc, erroor));
+                    GlobalGalviren.ServerManager.LogAction(string.Format(Resources.PayDayReportErrorDesc, error));
                 throw new MessageException(Resources.PayDayReportError);
             }
             finally
@@ -1069,9 +1069,9 @@ namespace Galviren.Devices.PayOnepos
                 }
 
             }
-            catch (Exception erro)
+            catch (Exception error)
             {
-                GlobalGalviren.HandleException(erro, true, string.Format(Resources.PayPrintErrorDevice, deviceInfo, deviceCodes));
+                GlobalGalviren.HandleException(error, true, string.Format(Resources.PayPrintErrorDevice, deviceInfo, deviceCodes));
             }
             return result;
         }
